@@ -21,9 +21,9 @@ public sealed class TotallyAccurateQualityOfLifePlugin : BaseUnityPlugin
     {
         if (_harmony != null)
         {
-            // UnpatchSelf removes only the patches registered under this plugin's Harmony id.
+            // UnpatchAll with this plugin's Harmony id removes only the patches registered under it.
             // Clearing the field makes a second OnDestroy do nothing.
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(_harmony.Id);
             _harmony = null;
         }
     }
