@@ -33,11 +33,6 @@ namespace UnityEngine
             return _instanceId;
         }
 
-        public override string ToString()
-        {
-            return name;
-        }
-
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = (object)a == null || a._destroyed;
@@ -67,8 +62,6 @@ namespace UnityEngine
             clone.name = source.name + "(Clone)";
             clone.transform.SetParent(null, false);
             clone.transform.SetParent(parent, false);
-            foreach (Component component in clone.GetComponentsInChildren<Component>(true))
-                component.SendMessage("Awake");
             return (T)map[original];
         }
 
@@ -148,16 +141,7 @@ namespace UnityEngine
             }
         }
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public Transform transform { get; private set; }
-
-        public GameObject gameObject
-        {
-            get { return this; }
-        }
 
         public bool activeSelf
         {

@@ -30,7 +30,6 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         MidlineLeft,
-        Midline,
         MidlineRight
     }
 
