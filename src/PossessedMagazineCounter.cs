@@ -327,8 +327,8 @@ internal static class PossessedMagazineHud {
 		remaining = 0.0f;
 		ReloadStart start;
 		// The countdown shows only while the magazine is not full. After the reload time has
-		// elapsed it stays at 0 until ammo refills. Example: a reload time of 2.5 started 1.2s ago
-		// shows "Reload: 1.300s".
+		// elapsed it stays at 0 while the magazine is empty, and ends once rounds are back.
+		// Example: a reload time of 2.5 started 1.2s ago shows "Reload: 1.300s".
 		if (weapon == null || weapon.reloadTime <= 0.0f
 				|| weapon.GetAmmo() >= weapon.magSize
 				|| !ReloadStarts.TryGetValue(weapon, out start)) {
@@ -336,6 +336,9 @@ internal static class PossessedMagazineHud {
 		}
 
 		float elapsed = Time.time - start.Time;
+		if (elapsed >= weapon.reloadTime && weapon.GetAmmo() > 0) {
+			return false;
+		}
 		remaining = Mathf.Max(0.0f, weapon.reloadTime - elapsed);
 		return true;
 	}

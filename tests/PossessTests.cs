@@ -74,6 +74,11 @@ public class PossessTests : GameTest
         Assert.Equal("Magazine: 0/10\nReload: 1.300s", right.text);
         // The labels are made once per possess UI.
         Assert.Equal(3, _ui.GetComponentsInChildren<TextMeshProUGUI>(true).Length);
+        // Once the magazine has refilled, a later shot shows no countdown.
+        Time.EndFrame(1.3f);
+        gun.Shoot();
+        possess.UpdateUnitUI();
+        Assert.Equal("Magazine: 9/10", right.text);
 
         possess.ExitUnit();
         Assert.False(right.gameObject.activeSelf);
