@@ -42,7 +42,7 @@ internal static class AddTargetableExplosionTeamPatch
         }
 
         // Keep the original spawn path for everything except wizard spell explosions.
-        if (sourceUnit == null || sourceUnit.Entity.GUID.m_ID != 1760500345)
+        if (sourceUnit == null || sourceUnit.Entity.GUID.m_ID != WizardSpellExplosionPatchLogic.WizardEntityId)
         {
             return true;
         }
