@@ -14,7 +14,7 @@ internal static class AddTargetableExplosionTeamPatch
     private static readonly FieldInfo SourceUnitField = AccessTools.Field(typeof(AddTargetableEffect), "unit");
     private static readonly FieldInfo SourceTeamHolderField = AccessTools.Field(typeof(AddTargetableEffect), "rootTeamHolder");
 
-    private static System.Reflection.MethodBase TargetMethod()
+    private static MethodBase TargetMethod()
     {
         return AccessTools.Method(typeof(AddTargetableEffect), "DoEffect", new Type[] { typeof(Transform), typeof(Transform) });
     }
@@ -32,7 +32,7 @@ internal static class AddTargetableExplosionTeamPatch
             return true;
         }
 
-        Landfall.TABS.Unit sourceUnit = SourceUnitField != null ? SourceUnitField.GetValue(__instance) as Landfall.TABS.Unit : null;
+        Unit sourceUnit = SourceUnitField != null ? SourceUnitField.GetValue(__instance) as Unit : null;
         TeamHolder sourceTeamHolder = SourceTeamHolderField != null ? SourceTeamHolderField.GetValue(__instance) as TeamHolder : null;
         // With no stored unit, the caster and team holder are looked up from the root of the start
         // point.

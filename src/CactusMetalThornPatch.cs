@@ -87,7 +87,7 @@ internal static class CactusHealingContextPatch
 
         if (CactusDamageContextTracker.IsCactus(target) && ShouldLogDamage(__0))
         {
-            UnityEngine.Debug.Log("[Totally Accurate Quality of Life] Cactus TakeDamage: value=" + __0.ToString("0.####") + ", target=" + target.unitBlueprint.Entity.Name + ".");
+            Debug.Log("[Totally Accurate Quality of Life] Cactus TakeDamage: value=" + __0.ToString("0.####") + ", target=" + target.unitBlueprint.Entity.Name + ".");
         }
     }
 
@@ -154,7 +154,7 @@ internal static class CactusHealingThornPatch
         string contextDamage = context == null ? "none" : context.Damage.ToString("0.####");
         if (ShouldLogCallback(context))
         {
-            UnityEngine.Debug.Log("[Totally Accurate Quality of Life] Cactus thorn callback: component='" + __instance.gameObject.name + "', damageContext=" + contextDamage + ", sameTarget=" + sameTarget + ", target=" + cactus.unitBlueprint.Entity.Name + ", filtered=" + negativeThornOperation + ".");
+            Debug.Log("[Totally Accurate Quality of Life] Cactus thorn callback: component='" + __instance.gameObject.name + "', damageContext=" + contextDamage + ", sameTarget=" + sameTarget + ", target=" + cactus.unitBlueprint.Entity.Name + ", filtered=" + negativeThornOperation + ".");
         }
         return !negativeThornOperation;
     }

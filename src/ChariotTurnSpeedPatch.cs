@@ -3,7 +3,7 @@ using HarmonyLib;
 using Landfall.TABS;
 using UnityEngine;
 
-[HarmonyPatch(typeof(Landfall.TABS.Unit), "Start")]
+[HarmonyPatch(typeof(Unit), "Start")]
 internal static class ChariotTurnSpeedPatch
 {
     private const int ChariotEntityId = 115557157;
@@ -16,7 +16,7 @@ internal static class ChariotTurnSpeedPatch
     private const float ChariotTurnSpeed = 10.8f;
     private static bool _loggedAdjustment;
 
-    private static void Postfix(Landfall.TABS.Unit __instance)
+    private static void Postfix(Unit __instance)
     {
         if (__instance == null || __instance.unitBlueprint == null)
         {

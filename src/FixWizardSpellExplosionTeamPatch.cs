@@ -30,7 +30,7 @@ internal static class WizardSpellExplosionPatchLogic
 
         // The spawner is resolved through its parents, so a child transform of the wizard still
         // matches.
-        Landfall.TABS.Unit spawner = teamHolder.spawner != null ? teamHolder.spawner.GetComponentInParent<Landfall.TABS.Unit>() : null;
+        Unit spawner = teamHolder.spawner != null ? teamHolder.spawner.GetComponentInParent<Unit>() : null;
         if (spawner == null || spawner.Entity.GUID.m_ID != WizardEntityId)
         {
             return;

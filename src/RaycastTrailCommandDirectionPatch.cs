@@ -49,7 +49,7 @@ internal static class RaycastTrailCommandDirectionPatch
         // error is logged.
         if (constructorIndex < 0 || DeltaPositionField == null || NormalizeDirectionMethod == null)
         {
-            UnityEngine.Debug.LogError("[Totally Accurate Quality of Life] Could not locate RaycastTrail's RaycastCommand direction; the slow-motion projectile fix was not applied.");
+            Debug.LogError("[Totally Accurate Quality of Life] Could not locate RaycastTrail's RaycastCommand direction; the slow-motion projectile fix was not applied.");
             return code;
         }
 
@@ -68,12 +68,12 @@ internal static class RaycastTrailCommandDirectionPatch
 
         if (deltaLoadIndex < 0)
         {
-            UnityEngine.Debug.LogError("[Totally Accurate Quality of Life] Could not locate RaycastTrail.deltaPos for the RaycastCommand; the slow-motion projectile fix was not applied.");
+            Debug.LogError("[Totally Accurate Quality of Life] Could not locate RaycastTrail.deltaPos for the RaycastCommand; the slow-motion projectile fix was not applied.");
             return code;
         }
 
         code.Insert(deltaLoadIndex + 1, new CodeInstruction(OpCodes.Call, NormalizeDirectionMethod));
-        UnityEngine.Debug.Log("[Totally Accurate Quality of Life] Normalized the RaycastTrail batched ray direction.");
+        Debug.Log("[Totally Accurate Quality of Life] Normalized the RaycastTrail batched ray direction.");
         return code;
     }
 }

@@ -193,11 +193,11 @@ internal static class WipFactionDatabaseLookupPatch
 internal static class WipFactionUnitSupport
 {
     private static readonly FieldInfo WipLockSecretsField = AccessTools.Field(typeof(Faction), "m_lockSecrets");
-    private static readonly FieldInfo UnitPlacementSquareField = AccessTools.Field(typeof(Landfall.TABS.Unit), "m_placementSquare");
+    private static readonly FieldInfo UnitPlacementSquareField = AccessTools.Field(typeof(Unit), "m_placementSquare");
     private static readonly FieldInfo PlacementSquareSizeField = AccessTools.Field(typeof(PlacementSquare), "m_size");
 
     private static readonly List<DatabaseID> WipUnitIds = new List<DatabaseID>();
-    private static readonly HashSet<Landfall.TABS.Unit> AdjustedPlacementUnits = new HashSet<Landfall.TABS.Unit>();
+    private static readonly HashSet<Unit> AdjustedPlacementUnits = new HashSet<Unit>();
     private static Faction _cachedFaction;
     private static bool _hasAudited;
 
@@ -355,7 +355,7 @@ internal static class WipFactionUnitSupport
     /// </summary>
     internal static bool IsComplete(UnitBlueprint unit)
     {
-        return unit != null && !unit.HasMissingComponents && unit.UnitBase != null && unit.UnitBase.GetComponent<Landfall.TABS.Unit>() != null;
+        return unit != null && !unit.HasMissingComponents && unit.UnitBase != null && unit.UnitBase.GetComponent<Unit>() != null;
     }
 
     /// <summary>
@@ -388,7 +388,7 @@ internal static class WipFactionUnitSupport
             return;
         }
 
-        Landfall.TABS.Unit unit = blueprint.UnitBase.GetComponent<Landfall.TABS.Unit>();
+        Unit unit = blueprint.UnitBase.GetComponent<Unit>();
         if (unit == null || AdjustedPlacementUnits.Contains(unit))
         {
             return;

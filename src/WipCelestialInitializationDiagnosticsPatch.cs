@@ -19,7 +19,7 @@ internal static class WipCelestialInitializationDiagnosticsPatch
 
     private static void Postfix(UnitAPI __instance)
     {
-        Landfall.TABS.Unit unit = UnitField != null ? UnitField.GetValue(__instance) as Landfall.TABS.Unit : null;
+        Unit unit = UnitField != null ? UnitField.GetValue(__instance) as Unit : null;
         if (unit == null || unit.unitBlueprint == null || unit.unitBlueprint.Entity == null ||
             !string.Equals(unit.unitBlueprint.Entity.Name, "UNIT_WIP_CELESTIAL", System.StringComparison.OrdinalIgnoreCase) ||
             !LoggedTeams.Add(unit.Team))
@@ -48,7 +48,7 @@ internal static class WipCelestialInitializationDiagnosticsPatch
 [HarmonyPatch(typeof(UnitPlacementBrush), "RemoveUnitInternal")]
 internal static class WipCelestialRemovalGuardPatch
 {
-    private static bool Prefix(Landfall.TABS.Unit unit)
+    private static bool Prefix(Unit unit)
     {
         if (unit == null || unit.unitBlueprint == null || unit.unitBlueprint.Entity == null ||
             !string.Equals(unit.unitBlueprint.Entity.Name, "UNIT_WIP_CELESTIAL", System.StringComparison.OrdinalIgnoreCase))

@@ -50,7 +50,7 @@ internal static class WipFactionDrawUnitAvailabilityPatch
         if (!_loggedOverride)
         {
             _loggedOverride = true;
-            UnityEngine.Debug.Log("[Totally Accurate Quality of Life] WIP unit-row override matched '" + unit.Entity.Name + "': complete=" + complete + ", mode=" + CampaignPlayerDataHolder.CurrentGameModeState + ".");
+            Debug.Log("[Totally Accurate Quality of Life] WIP unit-row override matched '" + unit.Entity.Name + "': complete=" + complete + ", mode=" + CampaignPlayerDataHolder.CurrentGameModeState + ".");
         }
     }
 }
@@ -73,7 +73,7 @@ internal static class WipUnitAvailabilityPatch
         if (!WipFactionUnitSupport.IsWipUnit(unitId))
             return;
 
-        UnitBlueprint blueprint = DM.ContentDatabase.Instance().GetUnitBlueprint(unitId);
+        UnitBlueprint blueprint = ContentDatabase.Instance().GetUnitBlueprint(unitId);
         bool complete = WipFactionUnitSupport.IsComplete(blueprint);
 
         // For WIP units secretLocked is always cleared. Example: a complete unit is unlocked

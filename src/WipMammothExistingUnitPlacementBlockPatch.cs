@@ -56,7 +56,7 @@ internal static class WipMammothExistingUnitPlacementBlockPatch
             __result = false;
             if (!_loggedBlock)
             {
-                UnityEngine.Debug.Log("[Totally Accurate Quality of Life] Blocked overlapping UNIT_WIP_MAMMOTH_TANK placement at " + center + " due to existing placement collider '" + overlap.name + "'.");
+                Debug.Log("[Totally Accurate Quality of Life] Blocked overlapping UNIT_WIP_MAMMOTH_TANK placement at " + center + " due to existing placement collider '" + overlap.name + "'.");
                 _loggedBlock = true;
             }
             return;
